@@ -243,7 +243,7 @@ sealed class GameRelease
             try
             {
                 string relative = String.Join("/", path.Split('\\').Select(Uri.EscapeDataString));
-                using (HttpWebResponse response = CdnDirectory.Open(new Uri(Folder, "content/" + relative))) using (Stream source = response.GetResponseStream())
+                using (HttpWebResponse response = CdnDirectory.Open(new Uri(Folder, "content/" + relative), "GET")) using (Stream source = response.GetResponseStream())
                 using (FileStream output = new FileStream(temporary, FileMode.CreateNew))
                 {
                     byte[] buffer = new byte[128 * 1024];

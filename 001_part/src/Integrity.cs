@@ -27,7 +27,7 @@ internal static class Integrity
         if (String.IsNullOrWhiteSpace(value)) throw new InvalidDataException();
         return value;
     }
-    internal static XElement Load(string location, string folder)
+    internal static XElement Load(string location, string folder = "")
     {
         Uri url; if (!Path.IsPathRooted(location) && Uri.TryCreate(location, UriKind.Absolute, out url)) {
             if (url.Scheme != Uri.UriSchemeHttps) throw new InvalidDataException();
