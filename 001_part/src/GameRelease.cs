@@ -140,8 +140,8 @@ sealed class GameRelease
             foreach (FileSystemInfo item in folder.EnumerateFileSystemInfos())
             {
                 // Root must be given without a trailing separator mismatch, since the relative
-                // path is cut at root's length.
-                string relative = item.FullName.Substring(root.Length).TrimStart('\\');
+                // path is cut at root's length; it is made backslash-separated like the expected paths.
+                string relative = item.FullName.Substring(root.Length).Replace(Path.DirectorySeparatorChar, '\\').TrimStart('\\');
                 if ((item.Attributes & FileAttributes.ReparsePoint) != 0)
                 {
                     // Never follow a link during cleanup; an expected path may intentionally be one.

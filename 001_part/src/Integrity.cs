@@ -71,7 +71,7 @@ internal static class Integrity
             XElement installed=Load(Required(component,"installed"),folder); Dictionary<string,string> installedFiles=Files(installed);
             using (SHA256 sha = SHA256.Create()) foreach (var file in installedFiles)
             {
-                string full=Path.Combine(root,file.Key);
+                string full=Path.Combine(root,file.Key.Replace('\\',Path.DirectorySeparatorChar));
                 try { using (FileStream stream=new FileStream(full,FileMode.Open,FileAccess.Read,FileShare.Read)) if (BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","")!=file.Value) missing=true; }
                 catch(FileNotFoundException) { missing=true; }
                 catch(DirectoryNotFoundException) { missing=true; }
@@ -87,7 +87,7 @@ internal static class Integrity
 
 internal static class Distribution
 {
-    const string RegistryPath = @"Software\V7 Project\Launcher";
+    const string RegistryPath = @"Software\VALBERIO Project\Launcher";
 
     internal static Uri Source(XElement config)
     {
@@ -159,7 +159,7 @@ internal static class Distribution
         // stay on one volume; each gets a fresh GUID so a leftover from an earlier attempt never
         // collides.
         string staging=target+".move-"+Guid.NewGuid().ToString("N");string old=root+".move-"+Guid.NewGuid().ToString("N");
-        string receipts=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"V7 Project","Receipts");
+        string receipts=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"VALBERIO Project","Receipts");
         bool moved=false,movedOld=false,committed=false;
         try
         {
