@@ -3,7 +3,7 @@
 # ($VALBERIO_CDN), and WinForms runs under Xvfb.
 set -e
 cd "$(dirname "$0")/.."
-export VALBERIO_CDN=/tmp/valberio-cdn MONO_IOMAP=all
+export VALBERIO_CDN=/tmp/valberio-cdn
 rm -rf "$VALBERIO_CDN"
 sh stubs/cdn.sh "$VALBERIO_CDN"
 xvfb-run -a dotnet test tests
