@@ -108,7 +108,7 @@ internal static class Distribution
         bool dedicated=String.Equals(full,root,StringComparison.OrdinalIgnoreCase) && new[]{"V7 Project","V7 Game"}.Contains(Path.GetFileName(full),StringComparer.OrdinalIgnoreCase);
         // The launcher's own folder must lie outside the target, or the delete would remove the
         // running program.
-        if (!dedicated || AppDomain.CurrentDomain.BaseDirectory.StartsWith(full+"\\",StringComparison.OrdinalIgnoreCase)) throw new IOException("Путь не подходит для удаления. Лаунчер должен находиться вне папки игры.");
+        if (!dedicated || AppDomain.CurrentDomain.BaseDirectory.StartsWith(full+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new IOException("Путь не подходит для удаления. Лаунчер должен находиться вне папки игры.");
         // Every folder from the target up to the drive root is checked, so a link in any parent
         // also stops the deletion.
         for (var directory=new DirectoryInfo(full);directory!=null;directory=directory.Parent) if ((directory.Attributes&FileAttributes.ReparsePoint)!=0) throw new IOException("В пути установки обнаружена ссылка.");
@@ -153,7 +153,7 @@ internal static class Distribution
         string root=DeletionTarget();string target=GameFolder(parent);
         // The target must not be the current folder, lie inside it, or already exist; a copy into
         // itself would never finish.
-        if (target.StartsWith(root+"\\",StringComparison.OrdinalIgnoreCase) || String.Equals(root,target,StringComparison.OrdinalIgnoreCase) || Directory.Exists(target) || File.Exists(target)) throw new IOException("Выберите другую папку без каталога V7 Game.");
+        if (target.StartsWith(root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase) || String.Equals(root,target,StringComparison.OrdinalIgnoreCase) || Directory.Exists(target) || File.Exists(target)) throw new IOException("Выберите другую папку без каталога V7 Game.");
         for (DirectoryInfo directory=new DirectoryInfo(parent);directory!=null;directory=directory.Parent) if ((directory.Attributes&FileAttributes.ReparsePoint)!=0) throw new IOException("Выберите папку без перенаправлений.");
         // Both temporary names sit beside their final folders, so the Directory.Move calls below
         // stay on one volume; each gets a fresh GUID so a leftover from an earlier attempt never
