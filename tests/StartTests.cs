@@ -1,6 +1,5 @@
 extern alias setup;
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -13,26 +12,16 @@ public class StartTests
     [Fact]
     public void LauncherOpensItsPageAndAnswersSettings()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "launcher-" + Guid.NewGuid());
-        Directory.CreateDirectory(folder);
-        string exe = Path.Combine(folder, "VALBERIO Project.exe");
-        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VALBERIO Project.exe"), exe);
-        var info = new ProcessStartInfo(exe) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = folder };
-        // A home of its own gives the launcher an empty registry and local data.
-        info.EnvironmentVariables["HOME"] = folder;
-        using (Process launcher = Process.Start(info))
+        using (var launcher = new LauncherProcess())
         {
-            launcher.StandardInput.WriteLine("initial");
-            launcher.StandardInput.WriteLine("settings");
-            Assert.Equal("missing", launcher.StandardOutput.ReadLine());
-            Assert.Equal("prefs:00", launcher.StandardOutput.ReadLine());
-            Assert.Equal("folder:Игра ещё не установлена", launcher.StandardOutput.ReadLine());
-            launcher.StandardInput.WriteLine("close");
-            Assert.True(launcher.WaitForExit(20000));
+            launcher.Say("initial");
+            launcher.Say("settings");
+            Assert.Equal("missing", launcher.Next());
+            Assert.Equal("prefs:00", launcher.Next());
+            Assert.Equal("folder:Игра ещё не установлена", launcher.Next());
+            // The libraries travel inside the launcher and are unpacked under local data.
+            Assert.NotEmpty(Directory.GetFiles(Path.Combine(launcher.Folder, "home", ".local"), "Microsoft.Web.WebView2.*.dll", SearchOption.AllDirectories));
         }
-        // The libraries travel inside the launcher and are unpacked under local data.
-        Assert.NotEmpty(Directory.GetFiles(folder, "Microsoft.Web.WebView2.*.dll", SearchOption.AllDirectories));
-        Directory.Delete(folder, true);
     }
 
     [Fact]
