@@ -121,7 +121,7 @@ internal static class Setup
         File.Delete(Path.Combine(folder, "VALBERIO Uninstall.exe"));
         LauncherUpdates.SetHome(folder);
         LauncherUpdates.Activate(launcher);
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         foreach (Environment.SpecialFolder special in new[] { Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Programs }) {
             string shortcutPath = Path.Combine(Environment.GetFolderPath(special), "VALBERIO Project.lnk");
             // The desktop shortcut is rewritten without the option only when it still points at

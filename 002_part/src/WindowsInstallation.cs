@@ -68,7 +68,7 @@ static class WindowsInstallation {
             foreach (var special in new[] { Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Programs }) {
                 string shortcut = Path.Combine(Environment.GetFolderPath(special), "VALBERIO Project.lnk");
                 if (!File.Exists(shortcut)) continue;
-                dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+                dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
                 var link = shell.CreateShortcut(shortcut);
                 if (string.Equals((string)link.TargetPath, LauncherUpdates.Starter, StringComparison.OrdinalIgnoreCase)
                     || string.Equals((string)link.TargetPath, Path.Combine(home, "VALBERIO Start.exe"), StringComparison.OrdinalIgnoreCase))
@@ -149,7 +149,7 @@ static class WindowsInstallation {
     /// by UninstallFrom.
     /// </summary>
     internal static void ScheduleHelperCleanup(string helper) {
-        string temp = Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\');
+        string temp = Path.GetFullPath(Path.GetTempPath()).TrimEnd(Path.DirectorySeparatorChar);
         if (!string.Equals(Path.GetDirectoryName(helper), temp, StringComparison.OrdinalIgnoreCase)
             || !System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(helper), @"^VALBERIO Uninstall-[0-9a-f-]{36}\.exe$",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase))
