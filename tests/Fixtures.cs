@@ -18,6 +18,7 @@ static class Fixtures
         // The directory walk is reused for 30 seconds; each test publishes its own content.
         typeof(CdnDirectory).GetField("recent", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\VALBERIO Project", false);
+        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\V7ProjectLauncher", false);
         string root = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"), "V7 Game");
         Directory.CreateDirectory(Path.GetDirectoryName(root));
         return root;
@@ -35,6 +36,23 @@ static class Fixtures
     internal static string Sha(string content)
     {
         using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(content))).Replace("-", "");
+    }
+
+    /// <summary>Writes out the launcher values this process changed, for the programs it starts.</summary>
+    internal static void SaveRegistry()
+    {
+        using (Registry.CurrentUser.OpenSubKey(@"Software\VALBERIO Project\Launcher")) { }
+    }
+
+    /// <summary>The running program started from the given path, found by its command line.</summary>
+    internal static Process Running(string path)
+    {
+        foreach (Process process in Process.GetProcesses())
+        {
+            try { if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(path)) return process; }
+            catch (IOException) { }
+        }
+        return null;
     }
 
     internal static void Link(string target, string link)

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 
@@ -37,11 +36,7 @@ public class GameFolderTests
             using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             using (RegistryKey key = machine.OpenSubKey(@"SOFTWARE\Multi Theft Auto: San Andreas All\1.6"))
                 Assert.Equal(root, key.GetValue("Last Install Location"));
-            Process game = Process.GetProcesses().FirstOrDefault(process =>
-            {
-                try { return File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(Path.Combine(root, "Multi Theft Auto.exe")); }
-                catch (IOException) { return false; }
-            });
+            Process game = Fixtures.Running(Path.Combine(root, "Multi Theft Auto.exe"));
             Assert.NotNull(game);
             game.Kill();
         }

@@ -6,4 +6,5 @@ cd "$(dirname "$0")/.."
 export VALBERIO_CDN=/tmp/valberio-cdn
 rm -rf "$VALBERIO_CDN"
 sh stubs/cdn.sh "$VALBERIO_CDN"
+sh stubs/powershell.sh
 xvfb-run -a dotnet test tests
