@@ -25,6 +25,8 @@ public class GameFolderTests
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Multi Theft Auto.exe"), Path.Combine(Fixtures.Cdn, "mta", "Multi Theft Auto.exe"));
         using (var launcher = new LauncherProcess())
         {
+            launcher.Say("install");
+            launcher.WaitFor("chooseFolder");
             // Mono starts no program from a path with a backslash, so the drive path is given with "/".
             launcher.Say("installAt:C:/Games");
             launcher.WaitFor("ready");

@@ -37,10 +37,16 @@ sealed class LauncherProcess : IDisposable
 
     internal void WaitFor(string message) { while (Next() != message) { } }
 
-    public void Dispose()
+    /// <summary>Asks the window to close, as its close button does; true once the launcher exited.</summary>
+    internal bool Closes()
     {
         Say("close");
-        if (!process.WaitForExit(20000)) process.Kill();
+        return process.WaitForExit(20000);
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited && !Closes()) process.Kill();
         process.Dispose();
         Directory.Delete(Folder, true);
     }

@@ -25,6 +25,21 @@ public class StartTests
     }
 
     [Fact]
+    public void LauncherKeepsItsUpdateSwitchesAndAnswersWindowMessages()
+    {
+        using (var launcher = new LauncherProcess())
+        {
+            foreach (string message in new[] { "autoLauncherOn", "autoGameOn", "autoGameOff", "settings", "gameStatus", "minimize", "tray" })
+                launcher.Say(message);
+            Assert.Equal("prefs:10", launcher.Next());
+            launcher.Next();
+            Assert.Equal("game:stopped", launcher.Next());
+            // Hidden in the tray, the window still closes on request.
+            Assert.True(launcher.Closes());
+        }
+    }
+
+    [Fact]
     public void SetupWizardOpensOnItsWelcomePage()
     {
         using (var wizard = new setup::SetupWizard(Path.GetTempPath(), delegate { }, false))
