@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Microsoft.Win32;
 
 /// <summary>The CDN stand-in's folder, which tests/run.sh serves, and a clean launcher state.</summary>
@@ -33,9 +34,11 @@ static class Fixtures
         return Sha(content);
     }
 
-    internal static string Sha(string content)
+    internal static string Sha(string content) { return Sha(Encoding.UTF8.GetBytes(content)); }
+
+    internal static string Sha(byte[] data)
     {
-        using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(content))).Replace("-", "");
+        using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "");
     }
 
     /// <summary>Writes out the launcher values this process changed, for the programs it starts.</summary>
@@ -44,14 +47,18 @@ static class Fixtures
         using (Registry.CurrentUser.OpenSubKey(@"Software\VALBERIO Project\Launcher")) { }
     }
 
-    /// <summary>The running program started from the given path, found by its command line.</summary>
-    internal static Process Running(string path)
+    /// <summary>
+    /// The running program whose command line holds every given part, waited for up to ten
+    /// seconds; null when none comes.
+    /// </summary>
+    internal static Process Running(params string[] parts)
     {
-        foreach (Process process in Process.GetProcesses())
-        {
-            try { if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(path)) return process; }
-            catch (IOException) { }
-        }
+        for (int attempt = 0; attempt < 100; attempt++, Thread.Sleep(100))
+            foreach (Process process in Process.GetProcesses())
+            {
+                try { if (Array.TrueForAll(parts, File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains)) return process; }
+                catch (IOException) { }
+            }
         return null;
     }
 

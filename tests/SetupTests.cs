@@ -37,14 +37,9 @@ public class SetupTests
             Assert.True(process.WaitForExit(30000));
     }
 
-    static void StopRunning(string path, string argument = "")
+    static void StopRunning(params string[] commandLine)
     {
-        Process started = null;
-        for (int attempt = 0; attempt < 100 && started == null; attempt++, Thread.Sleep(100))
-        {
-            started = Fixtures.Running(path);
-            if (started != null && !File.ReadAllText("/proc/" + started.Id + "/cmdline").Contains(argument)) started = null;
-        }
+        Process started = Fixtures.Running(commandLine);
         Assert.NotNull(started);
         started.Kill();
     }
@@ -102,7 +97,7 @@ public class SetupTests
         Assert.NotNull(helper);
         // The helper has PowerShell wait for it, then shows the removal wizard; once the helper is
         // gone, PowerShell deletes its file.
-        for (int attempt = 0; attempt < 100 && Fixtures.Running("-EncodedCommand") == null; attempt++) Thread.Sleep(100);
+        Assert.NotNull(Fixtures.Running("-EncodedCommand"));
         StopRunning(helper, "--remove");
         for (int attempt = 0; attempt < 150 && File.Exists(helper); attempt++) Thread.Sleep(200);
         Assert.False(File.Exists(helper));
@@ -115,7 +110,7 @@ public class SetupTests
         byte[] update = File.ReadAllBytes(Path.Combine(Here, "Multi Theft Auto.exe"));
         Directory.CreateDirectory(Path.Combine(Fixtures.Cdn, "launcher", "1.0.1"));
         File.WriteAllBytes(Path.Combine(Fixtures.Cdn, "launcher", "1.0.1", "VALBERIO Project.exe"), update);
-        Fixtures.Publish("launcher/release.xml", "<release version='1.0.1' sha256='" + Sha(update) + "'/>");
+        Fixtures.Publish("launcher/release.xml", "<release version='1.0.1' sha256='" + Fixtures.Sha(update) + "'/>");
         Assert.Equal(new Version(1, 0, 1), LauncherUpdates.Stage());
 
         // The launcher hands over its process id, which is gone by the time the update applies.
@@ -125,11 +120,6 @@ public class SetupTests
         Assert.Equal(update, File.ReadAllBytes(Path.Combine(folder, "VALBERIO Project.exe")));
         using (RegistryKey entry = Registry.CurrentUser.OpenSubKey(setup::WindowsInstallation.Key)) Assert.Equal("1.0.1", entry.GetValue("DisplayVersion"));
         StopRunning(Path.Combine(folder, "VALBERIO Project.exe"), "--skip-update");
-    }
-
-    static string Sha(byte[] data)
-    {
-        using (var sha = System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "");
     }
 
     [Fact]

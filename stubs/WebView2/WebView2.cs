@@ -64,7 +64,6 @@ namespace Microsoft.Web.WebView2.Core
                         }));
                     }
                     catch (InvalidOperationException) { return; } // the window is gone
-
                 }
             }) { IsBackground = true }.Start();
         }
