@@ -25,6 +25,9 @@ static class Fixtures
         return root;
     }
 
+    /// <summary>The launcher's check of the game, as run from the folder the tests run in.</summary>
+    internal static string Check(bool play) { return Integrity.Check(AppDomain.CurrentDomain.BaseDirectory, play); }
+
     /// <summary>Writes a file under the CDN folder and returns its SHA-256 as the manifests give it.</summary>
     internal static string Publish(string relative, string content)
     {

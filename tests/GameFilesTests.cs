@@ -10,24 +10,22 @@ public class GameFilesTests
 {
     static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
 
-    static string Check(bool play) { return Integrity.Check(Here, play); }
-
     [Fact]
     public void DirectoryListingInstallsAndComparesFilesOnPlay()
     {
         string root = Fixtures.Fresh();
         Fixtures.Publish(@"mta/data/a.txt", "alpha");
         Fixtures.Publish(@"mta/readme.txt", "read me");
-        Assert.Equal("missing", Check(false));
+        Assert.Equal("missing", Fixtures.Check(false));
         Distribution.Install(root, delegate { });
         Assert.Equal("alpha", File.ReadAllText(Path.Combine(root, "data", "a.txt")));
-        Assert.Equal("idle", Check(false));
-        Assert.Equal("verified", Check(true));
+        Assert.Equal("idle", Fixtures.Check(false));
+        Assert.Equal("verified", Fixtures.Check(true));
         File.WriteAllText(Path.Combine(root, "readme.txt"), "damaged");
-        Assert.Equal("broken", Check(true));
+        Assert.Equal("broken", Fixtures.Check(true));
         // A changed served file outranks a damaged one.
         Fixtures.Publish(@"mta/data/a.txt", "alpha, second edition");
-        Assert.Equal("update", Check(true));
+        Assert.Equal("update", Fixtures.Check(true));
     }
 
     [Fact]
@@ -42,7 +40,7 @@ public class GameFilesTests
         Distribution.Install(root, reports.Add, true);
         Assert.Equal("alpha", File.ReadAllText(Path.Combine(root, "data", "a.txt")));
         Assert.Contains("5|5|-1", reports);
-        Assert.Equal("verified", Check(true));
+        Assert.Equal("verified", Fixtures.Check(true));
     }
 
     static void PublishRelease(string version, string mode, string content)
@@ -60,10 +58,10 @@ public class GameFilesTests
         PublishRelease("1.0.0", null, "alpha");
         Distribution.Install(root, delegate { });
         Assert.Equal("alpha", File.ReadAllText(Path.Combine(root, "data", "a.txt")));
-        Assert.Equal("ready", Check(false));
-        Assert.Equal("verified", Check(true));
+        Assert.Equal("ready", Fixtures.Check(false));
+        Assert.Equal("verified", Fixtures.Check(true));
         PublishRelease("1.1.0", null, "beta");
-        Assert.Equal("update", Check(false));
+        Assert.Equal("update", Fixtures.Check(false));
     }
 
     [Fact]
@@ -72,7 +70,7 @@ public class GameFilesTests
         string root = Fixtures.Fresh();
         PublishRelease("2.0.0", "shared", "alpha");
         Distribution.Install(root, delegate { });
-        Assert.Equal("ready", Check(false));
+        Assert.Equal("ready", Fixtures.Check(false));
         Assert.Equal("2.0.0", (string)XElement.Load(Path.Combine(root, GameRelease.State)).Attribute("version"));
     }
 
@@ -98,11 +96,11 @@ public class GameFilesTests
             string sha = Fixtures.Publish("manifest/data/a b.txt", "alpha");
             Fixtures.Publish("manifest/manifest.xml", "<release version='1'><file path='data\\a b.txt' sha256='" + sha + "'/></release>");
             Distribution.Install(root, delegate { });
-            Assert.Equal("ready", Check(false));
+            Assert.Equal("ready", Fixtures.Check(false));
             File.WriteAllText(Path.Combine(root, "data", "a b.txt"), "beta");
-            Assert.Equal("broken", Check(false));
+            Assert.Equal("broken", Fixtures.Check(false));
             Fixtures.Publish("manifest/manifest.xml", "<release version='2'><file path='data\\a b.txt' sha256='" + sha + "'/></release>");
-            Assert.Equal("update", Check(false));
+            Assert.Equal("update", Fixtures.Check(false));
         }
         finally { File.Delete(config); }
     }
@@ -124,7 +122,7 @@ public class GameFilesTests
             Distribution.Uninstall(root);
         }
         Assert.False(Directory.Exists(root));
-        Assert.Equal("missing", Check(false));
+        Assert.Equal("missing", Fixtures.Check(false));
 
         root = Fixtures.Fresh();
         Fixtures.Publish(@"mta/data/a.txt", "alpha");

@@ -6,8 +6,6 @@ using Xunit;
 
 public class GameFolderTests
 {
-    static string Check(bool play) { return Integrity.Check(AppDomain.CurrentDomain.BaseDirectory, play); }
-
     static string Installed()
     {
         string root = Fixtures.Fresh();
@@ -56,7 +54,7 @@ public class GameFolderTests
         Assert.Equal(target, Distribution.Root());
         Assert.Equal("alpha", File.ReadAllText(Path.Combine(target, "data", "a.txt")));
         // The receipts moved along, so the files still count as the served ones.
-        Assert.Equal("verified", Check(true));
+        Assert.Equal("verified", Fixtures.Check(true));
     }
 
     [Fact]
@@ -86,7 +84,7 @@ public class GameFolderTests
         Distribution.Uninstall(Distribution.DeletionTarget());
         Assert.False(Directory.Exists(root));
         Assert.Null(Distribution.Root());
-        Assert.Equal("missing", Check(false));
+        Assert.Equal("missing", Fixtures.Check(false));
     }
 
     [Fact]
