@@ -135,6 +135,18 @@ public class GameFilesTests
             Assert.True(install.Wait(20000));
         }
         Assert.Equal("alpha", File.ReadAllText(Path.Combine(root, "data", "a.txt")));
+
+        // A cancelled update leaves the installed game in place.
+        using (var launcher = new LauncherProcess())
+        {
+            launcher.Say("installAt:C:/Games");
+            launcher.WaitFor("ready");
+            Fixtures.Publish(@"mta/data/a.txt", "alpha, second edition");
+            foreach (string message in new[] { "install", "pause", "cancelDownload" }) launcher.Say(message);
+            launcher.WaitFor("transfer:off");
+            Assert.Equal("idle", launcher.Next());
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(launcher.Folder, "C:", "Games", "V7 Game", "data", "a.txt")));
+        }
     }
 
     static string LocalLists(string folder, string latestVersion, string latestContent)

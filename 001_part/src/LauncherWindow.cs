@@ -436,7 +436,8 @@ internal sealed class LauncherWindow : Form
             }
             if (!Distribution.Direct(config)) Distribution.Source(config);
             string root = Distribution.Root();
-            if (root == null || !Directory.Exists(root))
+            bool fresh = root == null || !Directory.Exists(root);
+            if (fresh)
             {
                 if (string.IsNullOrWhiteSpace(destination)) { result = "chooseFolder"; return; }
                 // Only absolute drive paths such as C:\ or C:/ are accepted; relative or UNC paths
@@ -471,10 +472,11 @@ internal sealed class LauncherWindow : Form
                         }
                         catch (Exception)
                         {
-                            // Only a user cancel turns a failure into cleanup; partial files are
-                            // removed and the game is reported missing. Any other error propagates
-                            // as "retry".
+                            // Only a user cancel turns a failure into cleanup: a new install's
+                            // partial files are removed and the game is reported missing, while an
+                            // installed game is kept. Any other error propagates as "retry".
                             if (!session.Cancelled) throw;
+                            if (!fresh) return "idle";
                             Distribution.Uninstall(root);
                             return "missing";
                         }
