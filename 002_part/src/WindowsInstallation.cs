@@ -124,6 +124,7 @@ static class WindowsInstallation {
                     Directory.Delete(target, !isLink); break;
                 }
                 catch (IOException) { if (attempt >= 20) throw; System.Threading.Thread.Sleep(250); }
+                catch (UnauthorizedAccessException) { if (attempt >= 20) throw; System.Threading.Thread.Sleep(250); }
             }
         }
         if (direct.GetFileSystemInfos().Length == 0) direct.Delete();
@@ -131,7 +132,8 @@ static class WindowsInstallation {
 
     /// <summary>
     /// Retries up to 21 times, 250 ms apart (about 5 seconds), but only for sharing or lock
-    /// violations; a missing file is not an error for File.Delete.
+    /// violations and the access denial that a running image gives; a missing file is not an
+    /// error for File.Delete.
     /// </summary>
     static void DeleteWhenReleased(string path) {
         for (int attempt = 0; ; attempt++) {
@@ -141,6 +143,7 @@ static class WindowsInstallation {
                 if (attempt >= 20 || (code != 32 && code != 33)) throw;
                 System.Threading.Thread.Sleep(250);
             }
+            catch (UnauthorizedAccessException) { if (attempt >= 20) throw; System.Threading.Thread.Sleep(250); }
         }
     }
 
