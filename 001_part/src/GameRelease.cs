@@ -207,7 +207,7 @@ sealed class GameRelease
         state.nodes = manifest.Elements("file").ToDictionary(
             e => ((string)e.Attribute("path")).Replace('/', '\\'), StringComparer.OrdinalIgnoreCase);
         XElement saved = Installed(root);
-        Dictionary<string, XElement> saved_files = saved == null ? new Dictionary<string, XElement>(StringComparer.OrdinalIgnoreCase)
+        Dictionary<string, XElement> savedFiles = saved == null ? new Dictionary<string, XElement>(StringComparer.OrdinalIgnoreCase)
             : saved.Elements("file").ToDictionary(e => ((string)e.Attribute("path")).Replace('/', '\\'), StringComparer.OrdinalIgnoreCase);
         List<string> missing = new List<string>();
         // Unmanaged manifest entries are neither checked nor downloaded, leaving user-owned paths
@@ -218,7 +218,7 @@ sealed class GameRelease
         {
             if (control != null) control.Wait();
             XElement current;
-            saved_files.TryGetValue(path, out current);
+            savedFiles.TryGetValue(path, out current);
             long expected = state.Size(path);
             if (expected < 0) throw new InvalidDataException("Неверный размер файла.");
             if (!Matches(Distribution.Target(root, path), current, state.hashes[path], expected, audit)) missing.Add(path);
@@ -230,7 +230,6 @@ sealed class GameRelease
         // Starting at -200 lets the first chunk pass the 200 ms throttle and report at once.
         state.last = -200;
         state.clock = Stopwatch.StartNew();
-        Action updateProgress = state.ReportProgress;
 
         foreach (string path in missing)
         {
@@ -256,7 +255,7 @@ sealed class GameRelease
                         if ((count = source.Read(buffer, 0, buffer.Length)) == 0) break;
                         output.Write(buffer, 0, count);
                         state.bytes += count;
-                        if (state.clock.ElapsedMilliseconds - state.last >= 200) updateProgress();
+                        if (state.clock.ElapsedMilliseconds - state.last >= 200) state.ReportProgress();
                     }
                 }
                 // The downloaded copy is always fully hashed, since it has no saved timestamp to
@@ -270,7 +269,7 @@ sealed class GameRelease
         }
         // A final report after the loop shows the completed total, which the 200 ms throttle may
         // have skipped.
-        if (missing.Count > 0) updateProgress();
+        if (missing.Count > 0) state.ReportProgress();
 
         XElement record = new XElement("release", new XAttribute("version", version),
             managed.Select(state.Record));
