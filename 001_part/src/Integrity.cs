@@ -234,7 +234,7 @@ internal static class Distribution
         string output=root;string[] parts=relative.Split('\\');
         // Names ending in a dot or space and reserved device names are refused: Windows would
         // change or redirect them on disk, so the file would not land where the manifest says.
-        for(int both=0;both<parts.Length;both++){string name=parts[both];if (name.EndsWith(".") || name.EndsWith(" ") || Regex.IsMatch(name,"^(CON|PRN|AUX|NUL|COM[1-9¹²³]|LPT[1-9¹²³])(?:\\.|$)",RegexOptions.IgnoreCase)) throw new InvalidDataException("Недопустимое имя файла.");output=Path.Combine(output,name);
+        for(int index=0;index<parts.Length;index++){string name=parts[index];if (name.EndsWith(".") || name.EndsWith(" ") || Regex.IsMatch(name,"^(CON|PRN|AUX|NUL|COM[1-9¹²³]|LPT[1-9¹²³])(?:\\.|$)",RegexOptions.IgnoreCase)) throw new InvalidDataException("Недопустимое имя файла.");output=Path.Combine(output,name);
             // Each existing segment is checked as it is built, so a link anywhere along the path
             // stops the write.
             if((File.Exists(output) || Directory.Exists(output)) && (File.GetAttributes(output)&FileAttributes.ReparsePoint)!=0) throw new IOException("Ссылка в каталоге установки: "+name);}

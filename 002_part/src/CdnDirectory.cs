@@ -207,7 +207,7 @@ internal static class CdnDirectory {
                         // it.
                         if (response.ContentLength >= 0 && output.Length != response.ContentLength) throw new EndOfStreamException();
                     }
-                    string hash; using (FileStream checked_ = File.OpenRead(part)) hash = Hash(checked_);
+                    string hash; using (FileStream verify = File.OpenRead(part)) hash = Hash(verify);
                     if (File.Exists(target)) {
                         // Replace is weaker against power loss than rename, so use it only when required.
                         if (!Distribution.Matches(target, hash, null)) File.Replace(part, target, null);
