@@ -60,7 +60,7 @@ internal static class CdnDirectory
             {
                 // Three attempts in all, with pauses of 500 ms and then 1000 ms between them.
                 if (attempt >= 2 || !Transient(error)) throw;
-                System.Threading.Thread.Sleep(500 * (attempt + 1));
+                Thread.Sleep(500 * (attempt + 1));
             }
         }
     }
@@ -221,7 +221,7 @@ internal static class CdnDirectory
             using (MemoryStream id = new MemoryStream(Encoding.UTF8.GetBytes(target.ToUpperInvariant())))
                 receipt = Path.Combine(cache, Hash(id));
             string[] known = File.Exists(receipt) ? File.ReadAllLines(receipt) : new string[0];
-            Uri uri = new Uri(Source, string.Join("/", System.Array.ConvertAll(relative.Split('\\'), Uri.EscapeDataString)));
+            Uri uri = new Uri(Source, string.Join("/", Array.ConvertAll(relative.Split('\\'), Uri.EscapeDataString)));
             string tag = null;
             long size = entry.Size;
             // HEAD is only needed when the listing gave no size or when a receipt could be
@@ -326,7 +326,7 @@ internal static class CdnDirectory
                         // retried file is not counted twice.
                         received = savedBytes; total = savedTotal;
                         report();
-                        System.Threading.Thread.Sleep(500 * (attempt + 1));
+                        Thread.Sleep(500 * (attempt + 1));
                     }
                 }
             }

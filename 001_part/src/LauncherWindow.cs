@@ -26,7 +26,7 @@ internal sealed class LauncherWindow : Form
     public LauncherWindow()
     {
         view = new WebView2();
-        tray = new NotifyIcon { Text = "VALBERIO Project", Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath) };
+        tray = new NotifyIcon { Text = "VALBERIO Project", Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath) };
         Text = "VALBERIO Project";
         Icon = tray.Icon;
         FormBorderStyle = FormBorderStyle.None;
@@ -237,7 +237,7 @@ internal sealed class LauncherWindow : Form
                 core.NavigateToString(page);
             }
         }
-        catch (Exception error) { System.Windows.Forms.MessageBox.Show(this, error.Message, Text); Close(); }
+        catch (Exception error) { MessageBox.Show(this, error.Message, Text); Close(); }
     }
 
     private async void UpdateLauncher()
@@ -245,7 +245,7 @@ internal sealed class LauncherWindow : Form
         // The shared checking flag serializes launcher update, verify, install, move and remove; a
         // second request while one runs is ignored.
         if (checking) return;
-        if (!LauncherUpdates.InstalledInstance()) { System.Windows.Forms.MessageBox.Show(this, "Для обновлений установите лаунчер через VALBERIO Setup.exe.", Text); return; }
+        if (!LauncherUpdates.InstalledInstance()) { MessageBox.Show(this, "Для обновлений установите лаунчер через VALBERIO Setup.exe.", Text); return; }
         checking = true;
         try
         {
@@ -253,9 +253,9 @@ internal sealed class LauncherWindow : Form
             // A staged version means the launcher must restart to apply it, so this window closes
             // after requesting the restart.
             if (version != null) { LauncherUpdates.RequestRestart(version); Close(); }
-            else System.Windows.Forms.MessageBox.Show(this, "Установлена последняя версия лаунчера.", Text);
+            else MessageBox.Show(this, "Установлена последняя версия лаунчера.", Text);
         }
-        catch (Exception error) { if (!IsDisposed) System.Windows.Forms.MessageBox.Show(this, error.Message, "Обновление лаунчера"); }
+        catch (Exception error) { if (!IsDisposed) MessageBox.Show(this, error.Message, "Обновление лаунчера"); }
         finally { checking = false; }
     }
 
@@ -269,16 +269,14 @@ internal sealed class LauncherWindow : Form
         string result = "missing";
         try
         {
-            // The argument is copied into a local for the background delegate.
-            bool playNow = play;
             result = await Task.Run(delegate
             {
-                return Integrity.Check(AppDomain.CurrentDomain.BaseDirectory, playNow);
+                return Integrity.Check(AppDomain.CurrentDomain.BaseDirectory, play);
             });
             if (play && result == "verified" && !IsDisposed)
             {
                 try { await StartGame(); }
-                catch (Exception error) { if (!IsDisposed) System.Windows.Forms.MessageBox.Show(this, error.Message, "Запуск MTA"); }
+                catch (Exception error) { if (!IsDisposed) MessageBox.Show(this, error.Message, "Запуск MTA"); }
                 // The page returns to "ready" whether or not the launch succeeded; launch errors
                 // are shown in a message box.
                 result = "ready";
@@ -360,7 +358,7 @@ internal sealed class LauncherWindow : Form
                 }
                 await Task.Delay(250);
             }
-            if (!IsDisposed) System.Windows.Forms.MessageBox.Show(this, "Не удалось подтвердить появление окна MTA.", Text);
+            if (!IsDisposed) MessageBox.Show(this, "Не удалось подтвердить появление окна MTA.", Text);
         }
     }
 
@@ -391,9 +389,9 @@ internal sealed class LauncherWindow : Form
                 // A non-null leftover is a path the old copy could not be removed from; the page
                 // is shown it.
                 nextState = leftover == null ? "moved" : "movedWithCopy";
-                if (leftover != null && !IsDisposed) this.view.CoreWebView2.PostWebMessageAsString("moveLeftover:" + leftover);
+                if (leftover != null && !IsDisposed) view.CoreWebView2.PostWebMessageAsString("moveLeftover:" + leftover);
             }
-            catch (Exception error) { if (!IsDisposed) System.Windows.Forms.MessageBox.Show(this, error.Message, "Перенос игры"); }
+            catch (Exception error) { if (!IsDisposed) MessageBox.Show(this, error.Message, "Перенос игры"); }
             finally { checking = false; if (!IsDisposed) view.CoreWebView2.PostWebMessageAsString(nextState); }
         }
     }
@@ -407,12 +405,12 @@ internal sealed class LauncherWindow : Form
         {
             string root = Distribution.DeletionTarget();
             // The No button is the default so an accidental Enter does not delete the game.
-            if (System.Windows.Forms.MessageBox.Show(this, "Полностью удалить игру и все файлы из папки?\n\n" + root, "Удалить игру", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+            if (MessageBox.Show(this, "Полностью удалить игру и все файлы из папки?\n\n" + root, "Удалить игру", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
             view.CoreWebView2.PostWebMessageAsString("removing");
             await Task.Run(() => Distribution.Uninstall(root));
             if (!IsDisposed) view.CoreWebView2.PostWebMessageAsString("missing");
         }
-        catch (Exception error) { if (!IsDisposed) { System.Windows.Forms.MessageBox.Show(this, error.Message, "Удаление игры"); view.CoreWebView2.PostWebMessageAsString("idle"); } }
+        catch (Exception error) { if (!IsDisposed) { MessageBox.Show(this, error.Message, "Удаление игры"); view.CoreWebView2.PostWebMessageAsString("idle"); } }
         finally { checking = false; }
     }
 
@@ -431,7 +429,7 @@ internal sealed class LauncherWindow : Form
             if (config.Element("distribution") == null)
             {
                 result = Integrity.Check(AppDomain.CurrentDomain.BaseDirectory, false);
-                System.Windows.Forms.MessageBox.Show(this, "Для загрузки укажите адрес манифеста в разделе distribution файла verification.xml.", Text);
+                MessageBox.Show(this, "Для загрузки укажите адрес манифеста в разделе distribution файла verification.xml.", Text);
                 return;
             }
             if (!Distribution.Direct(config)) Distribution.Source(config);
@@ -489,10 +487,10 @@ internal sealed class LauncherWindow : Form
             if (result == "ready" && !IsDisposed && File.Exists(Path.Combine(root, "gta_sa.exe")))
             {
                 try { await MtaInstallPath.Ensure(root); }
-                catch (Exception error) { if (!IsDisposed) System.Windows.Forms.MessageBox.Show(this, error.Message, "Настройка пути GTA"); }
+                catch (Exception error) { if (!IsDisposed) MessageBox.Show(this, error.Message, "Настройка пути GTA"); }
             }
         }
-        catch (Exception error) { System.Windows.Forms.MessageBox.Show(this, error.Message, "Загрузка файлов"); result = "retry"; }
+        catch (Exception error) { MessageBox.Show(this, error.Message, "Загрузка файлов"); result = "retry"; }
         finally
         {
             if (transfer != null)
