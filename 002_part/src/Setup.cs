@@ -14,7 +14,6 @@ internal static class Setup
     [STAThread]
     private static void Main(string[] args)
     {
-        Action<string, bool> software = null;
         try {
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         string self = Application.ExecutablePath;
@@ -72,8 +71,7 @@ internal static class Setup
         try {
         if (interactive) {
             Application.EnableVisualStyles();
-            if (software == null) software = delegate(string folder, bool shortcut) { Install(self, folder, shortcut); };
-            using (SetupWizard wizard = new SetupWizard(LauncherUpdates.Home, software, false)) if (wizard.ShowDialog() != DialogResult.OK || !wizard.LaunchAfterSetup) return;
+            using (SetupWizard wizard = new SetupWizard(LauncherUpdates.Home, delegate(string folder, bool shortcut) { Install(self, folder, shortcut); }, false)) if (wizard.ShowDialog() != DialogResult.OK || !wizard.LaunchAfterSetup) return;
         }
         EventWaitHandle show;
         if (EventWaitHandle.TryOpenExisting(@"Local\V7Project.ShowLauncher", out show)) { using (show) show.Set(); return; }
@@ -94,23 +92,23 @@ internal static class Setup
         // Both paths get a trailing backslash before the prefix test, so a sibling folder whose
         // name merely starts with the game folder's name is not rejected.
         if (!string.IsNullOrEmpty(gameFolder) && (folder.TrimEnd('\\') + "\\").StartsWith(gameFolder.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("Выберите папку вне каталога установленной игры.");
-        Version bootstrap = LauncherUpdates.Current();
+        Version active = LauncherUpdates.Current();
         string installedStarter = LauncherUpdates.Starter;
         // A newer installed launcher wins over the packaged one, but only if its file still
         // exists, since the recorded version alone cannot be copied.
-        if (bootstrap > launcher && File.Exists(installedStarter)) launcher = bootstrap;
+        if (active > launcher && File.Exists(installedStarter)) launcher = active;
         string starter = Path.Combine(folder, "VALBERIO Project.exe");
         Directory.CreateDirectory(folder);
         // Copies a launcher only when the version to activate changes, the folder moves, or the
         // launcher file is missing; otherwise the existing install is left as is.
-        if (launcher != bootstrap || !string.Equals(installedStarter, starter, StringComparison.OrdinalIgnoreCase) || !File.Exists(starter)) {
+        if (launcher != active || !string.Equals(installedStarter, starter, StringComparison.OrdinalIgnoreCase) || !File.Exists(starter)) {
             // Writes to a uniquely named temporary file first so a failed copy never leaves a
             // truncated launcher; the finally block removes the temporary file on any failure.
             string update = starter + Guid.NewGuid() + ".tmp";
             try {
                 // Reuses the installed launcher when it is the version being activated, so a newer
                 // update already applied is never downgraded to the packaged copy.
-                using (Stream source = launcher == bootstrap && File.Exists(installedStarter) ? (Stream)File.OpenRead(installedStarter) : assembly.GetManifestResourceStream("launcher.exe"))
+                using (Stream source = launcher == active && File.Exists(installedStarter) ? (Stream)File.OpenRead(installedStarter) : assembly.GetManifestResourceStream("launcher.exe"))
                 using (FileStream output = File.Create(update)) source.CopyTo(output);
                 if (File.Exists(starter)) File.Replace(update, starter, null);
                 else File.Move(update, starter);
