@@ -49,12 +49,12 @@ static class WindowsInstallation {
             }
             // Only subfolders whose names parse as a version and are not links are treated as
             // launcher copies; anything else in the folder is left alone.
-            foreach (var sandbox in root.GetDirectories()) {
+            foreach (var directory in root.GetDirectories()) {
                 Version version;
-                if (!Version.TryParse(sandbox.Name, out version) || (sandbox.Attributes & FileAttributes.ReparsePoint) != 0)
+                if (!Version.TryParse(directory.Name, out version) || (directory.Attributes & FileAttributes.ReparsePoint) != 0)
                     continue;
-                DeleteWhenReleased(Path.Combine(sandbox.FullName, "VALBERIO Project.exe"));
-                if (sandbox.GetFileSystemInfos().Length == 0) sandbox.Delete();
+                DeleteWhenReleased(Path.Combine(directory.FullName, "VALBERIO Project.exe"));
+                if (directory.GetFileSystemInfos().Length == 0) directory.Delete();
             }
             DeleteWhenReleased(LauncherUpdates.Starter);
             DeleteWhenReleased(Path.Combine(home, "VALBERIO Start.exe"));
@@ -107,12 +107,12 @@ static class WindowsInstallation {
     }
 
     static void CleanLocalData(bool keepGame) {
-        var direct = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VALBERIO Project"));
-        if (!direct.Exists || (direct.Attributes & FileAttributes.ReparsePoint) != 0) return;
+        var data = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VALBERIO Project"));
+        if (!data.Exists || (data.Attributes & FileAttributes.ReparsePoint) != 0) return;
         string gameLocation = keepGame ? Path.GetFullPath(Distribution.Root()).TrimEnd('\\') + @"\" : "";
         foreach (string child in new[] { "WebViewProfile", "Launcher", "Receipts" }) {
             if (keepGame && child == "Receipts") continue;
-            string target = Path.Combine(direct.FullName, child);
+            string target = Path.Combine(data.FullName, child);
             // Skips a data folder that contains the kept game, so the game is never deleted along
             // with launcher data.
             if (gameLocation.StartsWith(target + @"\", StringComparison.OrdinalIgnoreCase)) continue;
@@ -127,7 +127,7 @@ static class WindowsInstallation {
                 catch (UnauthorizedAccessException) { if (attempt >= 20) throw; System.Threading.Thread.Sleep(250); }
             }
         }
-        if (direct.GetFileSystemInfos().Length == 0) direct.Delete();
+        if (data.GetFileSystemInfos().Length == 0) data.Delete();
     }
 
     /// <summary>
